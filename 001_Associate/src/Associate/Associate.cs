@@ -45,7 +45,7 @@ namespace Associate
                 // Deleting first drops stale subkeys; a missing key throws, which is ignored.
                 try
                 {
-                    cu.DeleteSubKey(strName);
+                    cu.DeleteSubKeyTree(strName);
                 }
                 catch (System.Exception){ }
 
