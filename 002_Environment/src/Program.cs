@@ -200,6 +200,7 @@ namespace Environment
                     for (int i = 0; i < 4; i++)
                     {
                         Thread.Sleep(1000);
+                        svc1.Refresh();
                         if (svc1.Status == ServiceControllerStatus.Running)
                         {
                             ret = 2;
