@@ -37,6 +37,18 @@ namespace Tests
         }
 
         [Fact]
+        public void FileTypeWithoutIconStillOpensTarget()
+        {
+            RemoveKeys();
+
+            new Associate.Associate().AssociateExt(UrlDefine.SOFT_NAME, UrlDefine.SOFT_NAME, ".xap", Command, null);
+
+            RegistryKey progId = Registry.ClassesRoot.OpenSubKey(UrlDefine.SOFT_NAME);
+            Assert.Equal(Command, progId.OpenSubKey("shell\\open\\command").GetValue(""));
+            Assert.Null(progId.OpenSubKey("DefaultIcon").GetValue(""));
+        }
+
+        [Fact]
         public void ProtocolOpensTargetAndDropsStaleSubkeys()
         {
             RemoveKeys();

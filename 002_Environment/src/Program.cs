@@ -107,7 +107,8 @@ namespace Environment
 
         /// <summary>
         /// Rewrites the configuration with only the start type replaced by nMode. Every other field
-        /// is passed back as it was queried.
+        /// is passed back as it was queried, but for the dependencies and the password: null leaves
+        /// them unchanged, as the query holds only the first dependency and no password.
         /// </summary>
         private static void ChangeStatusMode(ServiceController svc,
          QUERY_SERVICE_CONFIG config,uint nMode)
@@ -119,10 +120,21 @@ namespace Environment
                 config.lpBinaryPathName,
                 config.lpLoadOrderGroup,
                 config.dwTagID,
-                config.lpDependencies,
+                null,
                 config.lpServiceStartName,
-                "",
+                null,
                 config.lpDisplayName);
+        }
+
+        /// <summary>
+        /// The service named by the first dependency, or null when there is none or it names a
+        /// load order group, which starts with '+'.
+        /// </summary>
+        private static ServiceController DependencyOf(QUERY_SERVICE_CONFIG config)
+        {
+            if (string.IsNullOrEmpty(config.lpDependencies) || config.lpDependencies[0] == '+')
+                return null;
+            return new ServiceController(config.lpDependencies);
         }
 
         /// <summary>
@@ -147,7 +159,7 @@ namespace Environment
             QUERY_SERVICE_CONFIG config2 = new QUERY_SERVICE_CONFIG();
             // lpDependencies is marshalled as a single null-terminated string, so only the first
             // dependency name of the list is used here.
-            ServiceController svc2 = new ServiceController(config1.lpDependencies);
+            ServiceController svc2 = DependencyOf(config1);
             if (svc2 != null)
             {
                 if (IsDisable(svc2, ref config2))
@@ -157,7 +169,7 @@ namespace Environment
             }
             
             // Walks one level further, to the first dependency of the dependency enabled above.
-            ServiceController svc3 = new ServiceController(config2.lpDependencies);
+            ServiceController svc3 = DependencyOf(config2);
             if (svc3 != null)
             {
                 QUERY_SERVICE_CONFIG config3 = new QUERY_SERVICE_CONFIG();
@@ -243,7 +255,16 @@ namespace Environment
         
         static void Main(string[] args)
         {
-            int ret = Repair();
+            int ret;
+            try
+            {
+                ret = Repair();
+            }
+            catch (InvalidOperationException)
+            {
+                // A service that is not installed cannot be opened; that counts as a failure.
+                ret = 1;
+            }
             // The result of Repair becomes the process exit code, so it can be read by whatever
             // launched this tool.
             System.Environment.Exit(ret);

@@ -132,7 +132,8 @@ namespace Associate
                 cr = Registry.ClassesRoot.CreateSubKey(strKeyName);
                 cr.SetValue("", strName);
                 cm = cr.CreateSubKey("DefaultIcon");
-                cm.SetValue("", icon);
+                if (icon != null)
+                    cm.SetValue("", icon);
                 cr = cr.CreateSubKey("shell");
                 cr = cr.CreateSubKey("open");
                 cr = cr.CreateSubKey("command");

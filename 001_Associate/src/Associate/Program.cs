@@ -21,6 +21,8 @@ namespace Associate
             // folder, so the icon is looked up beside the executable.
             string path = Path.Combine(basePath, @"..\ass.ico");
             Associate ass = new Associate();          
+            if (args.Length == 0)
+                return;
             string strTarget = args[0];
             // Index 0 is the command target, so flags start at 1; both flags may be given, and
             // unknown ones are ignored.
