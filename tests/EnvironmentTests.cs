@@ -20,10 +20,11 @@ namespace Tests
             info.EnvironmentVariables["SERVICES_FILE"] = path;
             using (Process process = Process.Start(info))
             {
-                Assert.Equal("", process.StandardError.ReadToEnd());
+                string error = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 table = File.ReadAllText(path);
                 File.Delete(path);
+                Assert.Equal("", error);
                 return process.ExitCode;
             }
         }
