@@ -20,7 +20,7 @@ namespace Associate
             // Combining with the executable's full file name, the ".." step climbs back to its
             // folder, so the icon is looked up beside the executable.
             string path = Path.Combine(basePath, @"..\ass.ico");
-            Associate ass = new Associate();          
+            Associate associate = new Associate();          
             if (args.Length == 0)
                 return;
             string strTarget = args[0];
@@ -31,11 +31,11 @@ namespace Associate
                 if (args[j] == "-f")
                 {
                     // "%1" is replaced by the shell with the clicked file's path.
-                    ass.AssociateExt(UrlDefine.SOFT_NAME, UrlDefine.SOFT_NAME, ".xap", strTarget + " \"%1\"", path);
+                    associate.AssociateExt(UrlDefine.SOFT_NAME, UrlDefine.SOFT_NAME, ".xap", strTarget + " \"%1\"", path);
                 }
                 else if (args[j] == "-p")
                 {
-                    ass.RegisterProtocol("wpyyh", strTarget + " \"%1\"");
+                    associate.RegisterProtocol("wpyyh", strTarget + " \"%1\"");
                 }
             }     
         }
