@@ -241,9 +241,9 @@ namespace Environment
         static private void ChangeServiceObjectSecurity(ServiceController svc)
         {
             ChangeServiceConfig(svc.ServiceHandle.DangerousGetHandle(),
-                                                         (uint)0xFFFFFFFF, // dont change
-                                                         (uint)0xFFFFFFFF, // dont change
-                                                         (uint)0xFFFFFFFF, // dont change
+                                                         0xFFFFFFFF, // dont change
+                                                         0xFFFFFFFF, // dont change
+                                                         0xFFFFFFFF, // dont change
                                                          null,
                                                          null,
                                                          0,
